@@ -401,6 +401,17 @@ namespace HB_BackEnd
 
 		private uint m_dwCollectionEnumPatch;
 
+		public unsafe MProgram()
+		{
+			m_prog = Module1.InitializeProgram((CProgram*)Module1.@new(4024u));
+			Module1.aca++;
+		}
+
+		~MProgram()
+		{
+			Dispose(false);
+		}
+
 		/// <summary>
 		/// Frees the native program and decrements the shared counter Module1.aca. Setting m_prog
 		/// to null makes repeated calls do nothing.
@@ -863,6 +874,19 @@ namespace HB_BackEnd
 		private unsafe int* m_nVolume;
 
 		private unsafe int* m_nPan;
+
+		public unsafe MGlobal()
+		{
+			m_Glob = Module1.InitializeGlobal((CGlobal*)Module1.@new(2080u));
+			m_nPatch = (int*)Module1.@new(64u);
+			m_nVolume = (int*)Module1.@new(64u);
+			m_nPan = (int*)Module1.@new(64u);
+		}
+
+		~MGlobal()
+		{
+			Dispose(false);
+		}
 
 		/// <summary>
 		/// Every unit is processed by bvj before the lock and the global block are freed. After
