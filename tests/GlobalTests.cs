@@ -72,6 +72,7 @@ public class GlobalTests
 		Assert.Equal(0, global.ReadProgramIncrement());
 		UsbUnits.Report(0, 0);
 		UsbUnits.Report(0, 0x200);
+		UsbUnits.Report(0, 0x201);
 		Assert.Equal(-1, global.ReadProgramIncrement());
 	}
 
