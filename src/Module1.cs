@@ -1114,15 +1114,11 @@ namespace HB_BackEnd
 		}
 
 		/// <summary>
-		/// Native memory is released only on the finalizer path. Dispose(true) leaves m_Glob
-		/// allocated.
+		/// Both branches release the native memory in the same way.
 		/// </summary>
 		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
 		{
-			if (!disposing)
-			{
-				FinalizeGlobal();
-			}
+			FinalizeGlobal();
 		}
 
 		public void Dispose()

@@ -15,6 +15,8 @@ public class GlobalTests
 		Assert.Equal("Display unit 1 mode 3 program 7", UsbUnits.Log[^1]);
 		UsbUnits.Attached = 1;
 		Assert.Equal(1, global.CheckDevices());
+		global.Dispose();
+		Assert.Equal("Close unit 0", UsbUnits.Log[^1]);
 	}
 
 	private static MGlobal ActiveGlobal(MProgram program, bool activated)
