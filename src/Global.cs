@@ -14,28 +14,28 @@ internal partial class Module1
 		return glob;
 	}
 
-	internal static unsafe void bwe(void* p)
+	internal static unsafe void DeleteArray(void* p)
 	{
 		delete(p);
 	}
 
-	internal static unsafe CSegmentTool* bte(CSegmentTool* tool)
+	internal static unsafe CSegmentTool* InitializeSegmentTool(CSegmentTool* tool)
 	{
 		*(int*)((nint)tool + 8) = 1;
 		return tool;
 	}
 
-	internal static unsafe void bbr(CMix* target, CMix* source)
+	internal static unsafe void CopyMix(CMix* target, CMix* source)
 	{
 		Buffer.MemoryCopy(source, target, 1056, 1056);
 	}
 
-	internal static unsafe void bwa(std.ValueBox* target, std.ValueBox* source)
+	internal static unsafe void AssignValueBox(std.ValueBox* target, std.ValueBox* source)
 	{
 		*target = *source;
 	}
 
-	internal static void bvf()
+	internal static void ExitHandler()
 	{
 	}
 
@@ -43,7 +43,7 @@ internal partial class Module1
 	/// Opens each attached unit, at most two, into a unit record; with the units swapped (+1772)
 	/// the last attached unit comes first.
 	/// </summary>
-	internal static unsafe void bae(CGlobal* glob)
+	internal static unsafe void OpenUnits(CGlobal* glob)
 	{
 		int count = Math.Min(UsbUnits.Attached, 2);
 		for (int unit = 0; unit < count; unit++)
@@ -56,7 +56,7 @@ internal partial class Module1
 		*(int*)((nint)glob + 1764) = count;
 	}
 
-	internal static unsafe void bvj(CUsbCode* usb)
+	internal static unsafe void CloseUnit(CUsbCode* usb)
 	{
 		if (*(int*)((nint)usb + 512) != 0)
 		{
@@ -66,16 +66,16 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe int bam(CGlobal* glob)
+	internal static unsafe int CheckDevices(CGlobal* glob)
 	{
 		int count = *(int*)((nint)glob + 1764);
 		if (Math.Min(UsbUnits.Attached, 2) != count)
 		{
 			for (int unit = 0; unit < count; unit++)
 			{
-				bvj((CUsbCode*)((nint)glob + 32 + unit * 840));
+				CloseUnit((CUsbCode*)((nint)glob + 32 + unit * 840));
 			}
-			bae(glob);
+			OpenUnits(glob);
 		}
 		for (int unit = 0; unit < *(int*)((nint)glob + 1764); unit++)
 		{
@@ -123,20 +123,20 @@ internal partial class Module1
 			bool blocked = (report & (1 << beam)) != 0;
 			if (*(byte*)((nint)glob + 1880) != 0)
 			{
-				baw((CKeyStroker*)((nint)glob + 1880), (uint)(target / 8), (uint)(target % 8), blocked);
+				SendKeystroke((CKeyStroker*)((nint)glob + 1880), (uint)(target / 8), (uint)(target % 8), blocked);
 			}
 			else if (prog != null && blocked)
 			{
-				bik(prog, 0, target / 8, target % 8);
+				BeamOn(prog, 0, target / 8, target % 8);
 			}
 			else if (prog != null)
 			{
-				bil(prog, 0, target / 8, target % 8);
+				BeamOff(prog, 0, target / 8, target % 8);
 			}
 		}
 	}
 
-	internal static unsafe void baw(CKeyStroker* ks, uint nUnit, uint nBeam, bool bDown)
+	internal static unsafe void SendKeystroke(CKeyStroker* ks, uint nUnit, uint nBeam, bool bDown)
 	{
 		if (nUnit < 2u && nBeam < 8u)
 		{
@@ -149,13 +149,13 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void bav(CKeyStroker* ks)
+	internal static unsafe void ReleaseKeys(CKeyStroker* ks)
 	{
 		for (uint index = 0u; index < 16u; index++)
 		{
 			if (*(byte*)((nint)ks + 8 + (nint)index * 12) != 0)
 			{
-				baw(ks, index / 8u, index % 8u, false);
+				SendKeystroke(ks, index / 8u, index % 8u, false);
 			}
 		}
 	}
@@ -164,7 +164,7 @@ internal partial class Module1
 	/// Reads the head of a WAV file and walks its RIFF chunks: "fmt " fills +12, "data" gives its
 	/// size at +4. The file stays open with its handle at +0; a file that cannot be opened leaves 0.
 	/// </summary>
-	internal static unsafe void bvu(WaveAnal* wave, sbyte* strFileName)
+	internal static unsafe void ReadWaveFile(WaveAnal* wave, sbyte* strFileName)
 	{
 		new Span<byte>((byte*)wave + 4, 24).Clear();
 		void* handle = CreateFileA(strFileName, 0x80000000u, 1u, null, 3u, 0u, null);

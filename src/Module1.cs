@@ -239,7 +239,7 @@ internal partial class Module1
 		{
 			if (memory != null)
 			{
-				copy = bte(memory);
+				copy = InitializeSegmentTool(memory);
 			}
 			else
 			{
@@ -249,7 +249,8 @@ internal partial class Module1
 		}
 		finally
 		{
-			// The memory is freed only if construction threw, so nothing leaks when bte fails.
+			// The memory is freed only if construction threw, so nothing leaks when
+			// InitializeSegmentTool fails.
 			if (!constructed)
 			{
 				delete((void*)memory);
@@ -264,7 +265,7 @@ internal partial class Module1
 		*(int*)((nint)copy + 20) = *(int*)((nint)tool + 20);
 		*(int*)((nint)copy + 24) = *(int*)((nint)tool + 24);
 		*(byte*)((nint)copy + 1084) = *(byte*)((nint)tool + 1084);
-		bbr((CMix*)((nint)copy + 28), (CMix*)((nint)tool + 28));
+		CopyMix((CMix*)((nint)copy + 28), (CMix*)((nint)tool + 28));
 		*(int*)((nint)copy + 4) = *(int*)((nint)tool + 4);
 		*ppTool = (IDirectMusicTool*)copy;
 		return 0;
@@ -301,7 +302,7 @@ internal partial class Module1
 
 	internal static unsafe void RegisterExitHandler()
 	{
-		_atexit_m((delegate*<void>)(&bvf));
+		_atexit_m((delegate*<void>)(&ExitHandler));
 	}
 
 	internal static unsafe CUsbCode* ResetUsbController(CUsbCode* controller)
@@ -328,7 +329,7 @@ internal partial class Module1
 
 	internal static unsafe WaveAnal* OpenWaveFile(WaveAnal* wave, sbyte* strFileName)
 	{
-		bvu(wave, strFileName);
+		ReadWaveFile(wave, strFileName);
 		return wave;
 	}
 
@@ -366,7 +367,7 @@ namespace std
 	{
 		public static unsafe void CopyAssign(ValueBox* target, ValueBox* source)
 		{
-			Module1.bwa(target, source);
+			Module1.AssignValueBox(target, source);
 		}
 	}
 
@@ -404,7 +405,7 @@ namespace HB_BackEnd
 		public unsafe MProgram()
 		{
 			m_prog = Module1.InitializeProgram((CProgram*)Module1.@new(4024u));
-			Module1.aca++;
+			Module1.ProgramCount++;
 		}
 
 		~MProgram()
@@ -413,8 +414,8 @@ namespace HB_BackEnd
 		}
 
 		/// <summary>
-		/// Frees the native program and decrements the shared counter Module1.aca. Setting m_prog
-		/// to null makes repeated calls do nothing.
+		/// Frees the native program and decrements the shared counter Module1.ProgramCount. Setting
+		/// m_prog to null makes repeated calls do nothing.
 		/// </summary>
 		private unsafe void DestroyProgram()
 		{
@@ -422,9 +423,9 @@ namespace HB_BackEnd
 			if (prog != null)
 			{
 				CProgram* ptr = prog;
-				Module1.bgn(ptr);
+				Module1.ReleaseProgram(ptr);
 				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)ptr + 3120));
-				Module1.aca--;
+				Module1.ProgramCount--;
 				Module1.delete((void*)ptr);
 				m_prog = null;
 			}
@@ -436,9 +437,9 @@ namespace HB_BackEnd
 			if (prog != null)
 			{
 				CProgram* ptr = prog;
-				Module1.bgn(ptr);
+				Module1.ReleaseProgram(ptr);
 				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)ptr + 3120));
-				Module1.aca--;
+				Module1.ProgramCount--;
 				Module1.delete((void*)ptr);
 				m_prog = null;
 			}
@@ -449,7 +450,7 @@ namespace HB_BackEnd
 		{
 			IntPtr fullName = Marshal.StringToHGlobalAnsi(sFullName);
 			IntPtr relName = Marshal.StringToHGlobalAnsi(sRelName);
-			bool loaded = Module1.bgv(m_prog, (sbyte*)(void*)fullName, (sbyte*)(void*)relName);
+			bool loaded = Module1.LoadProgram(m_prog, (sbyte*)(void*)fullName, (sbyte*)(void*)relName);
 			Marshal.FreeHGlobal(fullName);
 			Marshal.FreeHGlobal(relName);
 			return loaded;
@@ -457,19 +458,19 @@ namespace HB_BackEnd
 
 		public unsafe void InitAudio(uint nLatency, uint nPeriod)
 		{
-			Module1.bgl(m_prog, nLatency, nPeriod);
+			Module1.InitAudio(m_prog, nLatency, nPeriod);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool Install()
 		{
-			return Module1.bhl(m_prog);
+			return Module1.InstallProgram(m_prog);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool Uninstall()
 		{
-			return Module1.bhm(m_prog);
+			return Module1.UninstallProgram(m_prog);
 		}
 
 		public unsafe string GetName()
@@ -484,7 +485,7 @@ namespace HB_BackEnd
 
 		public unsafe string GetBeamName(int nUnit, int nBeam)
 		{
-			CBeam* beam = Module1.bhh(m_prog, (uint)nUnit, (uint)nBeam, 0u);
+			CBeam* beam = Module1.GetBeam(m_prog, (uint)nUnit, (uint)nBeam, 0u);
 			if (beam != null)
 			{
 				return new string((sbyte*)((nint)beam + 768));
@@ -494,7 +495,7 @@ namespace HB_BackEnd
 
 		public unsafe uint GetBeamID(int nUnit, int nBeam)
 		{
-			CBeam* beam = Module1.bhh(m_prog, (uint)nUnit, (uint)nBeam, 0u);
+			CBeam* beam = Module1.GetBeam(m_prog, (uint)nUnit, (uint)nBeam, 0u);
 			if (beam != null)
 			{
 				return (uint)(*(int*)((nint)beam + 396));
@@ -520,7 +521,7 @@ namespace HB_BackEnd
 
 		public unsafe void SetMasterTempo(float fTempo)
 		{
-			Module1.big(m_prog, fTempo);
+			Module1.SetMasterTempo(m_prog, fTempo);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -590,7 +591,7 @@ namespace HB_BackEnd
 
 		public unsafe float GetNominalTempoBPM()
 		{
-			return Module1.bia(m_prog);
+			return Module1.GetNominalTempoBPM(m_prog);
 		}
 
 		public unsafe void SetNominalTempoBPM(float fTempoBPM)
@@ -608,7 +609,7 @@ namespace HB_BackEnd
 				tempo = 999f;
 			}
 			*(float*)((nint)prog + 2572) = tempo;
-			Module1.bhy(prog, tempo);
+			Module1.PlayTempo(prog, tempo);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -621,47 +622,47 @@ namespace HB_BackEnd
 
 		public unsafe float GetTempoBPM()
 		{
-			return Module1.bic(m_prog);
+			return Module1.GetTempoBPM(m_prog);
 		}
 
 		public unsafe void SetTempoBPM(float fTempoBPM)
 		{
-			Module1.bid(m_prog, fTempoBPM);
+			Module1.SetTempoBPM(m_prog, fTempoBPM);
 		}
 
 		public unsafe void PlayTempo(float fTempoBPM)
 		{
-			Module1.bhy(m_prog, fTempoBPM);
+			Module1.PlayTempo(m_prog, fTempoBPM);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsBeamPlaying(int nUnit, int nBeam)
 		{
-			return Module1.bih(m_prog, (uint)nUnit, (uint)nBeam);
+			return Module1.IsBeamPlaying(m_prog, (uint)nUnit, (uint)nBeam);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool BeamPlaying(int nUnit, int nBeam)
 		{
-			return Module1.bij(m_prog, (uint)nUnit, (uint)nBeam);
+			return Module1.BeamPlaying(m_prog, (uint)nUnit, (uint)nBeam);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool IsBeamBlocked(int nUnit, int nBeam)
 		{
-			return Module1.bii(m_prog, (uint)nUnit, (uint)nBeam);
+			return Module1.IsBeamBlocked(m_prog, (uint)nUnit, (uint)nBeam);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool BeamOn(int nSource, int nUnit, int nBeam)
 		{
-			return Module1.bik(m_prog, nSource, nUnit, nBeam);
+			return Module1.BeamOn(m_prog, nSource, nUnit, nBeam);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool BeamOff(int nSource, int nUnit, int nBeam)
 		{
-			return Module1.bil(m_prog, nSource, nUnit, nBeam);
+			return Module1.BeamOff(m_prog, nSource, nUnit, nBeam);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -672,7 +673,7 @@ namespace HB_BackEnd
 			{
 				return false;
 			}
-			return Module1.apn(ptrBeam, nSource);
+			return Module1.BeamBeamOn(ptrBeam, nSource);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -682,7 +683,7 @@ namespace HB_BackEnd
 			{
 				return false;
 			}
-			return Module1.apo(ptrBeam, nSource);
+			return Module1.BeamBeamOff(ptrBeam, nSource);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -719,22 +720,22 @@ namespace HB_BackEnd
 
 		public unsafe void Activate([MarshalAs(UnmanagedType.U1)] bool blnActivateVideo)
 		{
-			Module1.bhu(m_prog, blnActivateVideo);
+			Module1.ActivateProgram(m_prog, blnActivateVideo);
 		}
 
 		public unsafe void Deactivate([MarshalAs(UnmanagedType.U1)] bool blnDeactivateVideo)
 		{
-			Module1.bhv(m_prog, blnDeactivateVideo);
+			Module1.DeactivateProgram(m_prog, blnDeactivateVideo);
 		}
 
 		public unsafe void ActivateVideo()
 		{
-			Module1.bhr(m_prog);
+			Module1.ActivateVideo(m_prog);
 		}
 
 		public unsafe void DeactivateVideo()
 		{
-			Module1.bhs(m_prog);
+			Module1.DeactivateVideo(m_prog);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -755,22 +756,22 @@ namespace HB_BackEnd
 
 		public unsafe void StopRecording()
 		{
-			Module1.bjj(m_prog);
+			Module1.StopRecording(m_prog);
 		}
 
 		public unsafe void DoRecord()
 		{
-			Module1.bjk(m_prog);
+			Module1.DoRecord(m_prog);
 		}
 
 		public unsafe void StartPlayback()
 		{
-			Module1.bjm(m_prog);
+			Module1.StartPlayback(m_prog);
 		}
 
 		public unsafe void StopPlayback()
 		{
-			Module1.bjn(m_prog);
+			Module1.StopPlayback(m_prog);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
@@ -792,18 +793,18 @@ namespace HB_BackEnd
 
 		public unsafe int PauseSong([MarshalAs(UnmanagedType.U1)] bool bStop)
 		{
-			return Module1.biq(m_prog, bStop);
+			return Module1.PauseSong(m_prog, bStop);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool ContinueSong(int nPosition)
 		{
-			return Module1.bip(m_prog, nPosition);
+			return Module1.ContinueSong(m_prog, nPosition);
 		}
 
 		public unsafe void StopSong()
 		{
-			Module1.bir(m_prog, 0);
+			Module1.StopSong(m_prog, 0);
 		}
 
 		public unsafe int GetPreferredVideoWidth()
@@ -824,18 +825,18 @@ namespace HB_BackEnd
 
 		public unsafe void PreRoll()
 		{
-			Module1.bjs(m_prog);
+			Module1.PreRoll(m_prog);
 		}
 
 		public unsafe void RefreshVideo()
 		{
-			Module1.bjt(m_prog);
+			Module1.RefreshVideo(m_prog);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		public unsafe bool VideoPlaying()
 		{
-			return Module1.bju(m_prog);
+			return Module1.VideoPlaying(m_prog);
 		}
 
 		/// <summary>
@@ -889,8 +890,8 @@ namespace HB_BackEnd
 		}
 
 		/// <summary>
-		/// Every unit is processed by bvj before the lock and the global block are freed. After
-		/// that the three arrays are released with bwe.
+		/// Every unit is closed by CloseUnit before the lock and the global block are freed. After
+		/// that the three arrays are released with DeleteArray.
 		/// </summary>
 		private unsafe void FinalizeGlobal()
 		{
@@ -904,7 +905,7 @@ namespace HB_BackEnd
 					CGlobal* ptr2 = (CGlobal*)((nint)ptr + 32);
 					do
 					{
-						Module1.bvj((CUsbCode*)ptr2);
+						Module1.CloseUnit((CUsbCode*)ptr2);
 						num++;
 						ptr2 = (CGlobal*)((nint)ptr2 + 840);
 					}
@@ -917,15 +918,15 @@ namespace HB_BackEnd
 				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)ptr + 8));
 				Module1.delete((void*)ptr);
 				m_Glob = null;
-				Module1.bwe((void*)m_nPatch);
-				Module1.bwe((void*)m_nVolume);
-				Module1.bwe((void*)m_nPan);
+				Module1.DeleteArray((void*)m_nPatch);
+				Module1.DeleteArray((void*)m_nVolume);
+				Module1.DeleteArray((void*)m_nPan);
 			}
 		}
 
 		public unsafe void Close()
 		{
-			Module1.bav((CKeyStroker*)((nint)m_Glob + 1880));
+			Module1.ReleaseKeys((CKeyStroker*)((nint)m_Glob + 1880));
 		}
 
 		public unsafe double GetWaveFileLengthSeconds(string filePath)
@@ -937,7 +938,7 @@ namespace HB_BackEnd
 		{
 			CGlobal* glob = m_Glob;
 			// Runs only when the swap setting actually changes. Each connected unit is then
-			// processed by bvj before bae runs.
+			// closed by CloseUnit before OpenUnits runs.
 			if ((bSwap ? 1 : 0) != *(byte*)((nint)glob + 1772))
 			{
 				*(bool*)((nint)glob + 1772) = bSwap;
@@ -949,13 +950,13 @@ namespace HB_BackEnd
 					CGlobal* device = (CGlobal*)((nint)glob + 32);
 					do
 					{
-						Module1.bvj((CUsbCode*)device);
+						Module1.CloseUnit((CUsbCode*)device);
 						index++;
 						device = (CGlobal*)((nint)device + 840);
 					}
 					while (index < (uint)(*(int*)((nint)glob + 1764)));
 				}
-				Module1.bae(glob);
+				Module1.OpenUnits(glob);
 			}
 		}
 
@@ -986,7 +987,7 @@ namespace HB_BackEnd
 			*(int*)((nint)glob + 1768) = nProgram;
 			Module1.LeaveCriticalSection(lockSection);
 			// The key stroker is turned on only when a program is set and the system is not
-			// activated. Otherwise bav runs and the key stroker is turned off.
+			// activated. Otherwise ReleaseKeys runs and the key stroker is turned off.
 			if (*(CProgram**)((nint)glob + 4) != null && *(byte*)((nint)glob + 2076) == 0)
 			{
 				*(sbyte*)((nint)glob + 1880) = 1;
@@ -994,7 +995,7 @@ namespace HB_BackEnd
 			else
 			{
 				CGlobal* keyStroker = (CGlobal*)((nint)glob + 1880);
-				Module1.bav((CKeyStroker*)keyStroker);
+				Module1.ReleaseKeys((CKeyStroker*)keyStroker);
 				*(sbyte*)keyStroker = 0;
 			}
 		}
@@ -1010,7 +1011,7 @@ namespace HB_BackEnd
 
 		public unsafe int CheckDevices()
 		{
-			return Module1.bam(m_Glob);
+			return Module1.CheckDevices(m_Glob);
 		}
 
 		public unsafe void SetLEDDisplay(int nLEDMode)
@@ -1092,7 +1093,7 @@ namespace HB_BackEnd
 
 		public unsafe void SendKeystroke(int nUnit, int nBeam, [MarshalAs(UnmanagedType.U1)] bool bDown)
 		{
-			Module1.baw((CKeyStroker*)((nint)m_Glob + 1880), (uint)nUnit, (uint)nBeam, bDown);
+			Module1.SendKeystroke((CKeyStroker*)((nint)m_Glob + 1880), (uint)nUnit, (uint)nBeam, bDown);
 		}
 
 		public unsafe void SetActivated([MarshalAs(UnmanagedType.U1)] bool bActive)
@@ -1108,7 +1109,7 @@ namespace HB_BackEnd
 			else
 			{
 				CGlobal* keyStroker = (CGlobal*)((nint)glob + 1880);
-				Module1.bav((CKeyStroker*)keyStroker);
+				Module1.ReleaseKeys((CKeyStroker*)keyStroker);
 				*(sbyte*)keyStroker = 0;
 			}
 		}

@@ -6,7 +6,7 @@ using System.Xml.Linq;
 
 internal partial class Module1
 {
-	internal static int aca;
+	internal static int ProgramCount;
 
 	private static readonly List<nint> Beams = new List<nint>();
 
@@ -61,11 +61,11 @@ internal partial class Module1
 		return *(CBeam**)((nint)prog + 16 + slot * 8);
 	}
 
-	internal static unsafe void bgn(CProgram* prog)
+	internal static unsafe void ReleaseProgram(CProgram* prog)
 	{
-		bjn(prog);
-		bhm(prog);
-		bhs(prog);
+		StopPlayback(prog);
+		UninstallProgram(prog);
+		DeactivateVideo(prog);
 		for (int slot = 0; slot < 18; slot++)
 		{
 			CBeam* beam = ProgramBeam(prog, slot);
@@ -80,7 +80,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe bool bgv(CProgram* prog, sbyte* fullName, sbyte* relName)
+	internal static unsafe bool LoadProgram(CProgram* prog, sbyte* fullName, sbyte* relName)
 	{
 		string path = new string(fullName);
 		XElement root;
@@ -107,7 +107,7 @@ internal partial class Module1
 		*(int*)((nint)prog + 3692) = (int?)root.Attribute("videoHeight") ?? 0;
 		foreach (XElement element in root.Elements("Beam"))
 		{
-			CBeam* beam = bhh(prog, (uint)(int)element.Attribute("unit"), (uint)(int)element.Attribute("beam"), 1u);
+			CBeam* beam = GetBeam(prog, (uint)(int)element.Attribute("unit"), (uint)(int)element.Attribute("beam"), 1u);
 			if (beam != null)
 			{
 				CopyText((sbyte*)((nint)beam + 768), (string)element.Attribute("name"));
@@ -117,7 +117,7 @@ internal partial class Module1
 		return true;
 	}
 
-	internal static unsafe CBeam* bhh(CProgram* prog, uint unit, uint beam, uint create)
+	internal static unsafe CBeam* GetBeam(CProgram* prog, uint unit, uint beam, uint create)
 	{
 		if (*(byte*)((nint)prog + 8) != 0)
 		{
@@ -144,7 +144,7 @@ internal partial class Module1
 		return *slot;
 	}
 
-	internal static unsafe void bgl(CProgram* prog, uint nLatency, uint nPeriod)
+	internal static unsafe void InitAudio(CProgram* prog, uint nLatency, uint nPeriod)
 	{
 		Performance.Init(nLatency, nPeriod);
 	}
@@ -163,7 +163,7 @@ internal partial class Module1
 		return *segment != 0;
 	}
 
-	internal static unsafe bool bhl(CProgram* prog)
+	internal static unsafe bool InstallProgram(CProgram* prog)
 	{
 		bool loaded = LoadSegment(prog, (sbyte*)((nint)prog + 1784), (int*)((nint)prog + 160));
 		for (int slot = 0; slot < 18; slot++)
@@ -178,13 +178,13 @@ internal partial class Module1
 		return loaded;
 	}
 
-	internal static unsafe bool bhm(CProgram* prog)
+	internal static unsafe bool UninstallProgram(CProgram* prog)
 	{
 		if (*(byte*)((nint)prog + 11) == 0)
 		{
 			return false;
 		}
-		bir(prog, 1);
+		StopSong(prog, 1);
 		Performance.Unload(*(int*)((nint)prog + 160));
 		*(int*)((nint)prog + 160) = 0;
 		for (int slot = 0; slot < 18; slot++)
@@ -208,7 +208,7 @@ internal partial class Module1
 		return percent * *(int*)((nint)prog + 2580) * *(int*)((nint)prog + 2584) / 10000;
 	}
 
-	internal static unsafe bool apn(uint ptrBeam, int nSource)
+	internal static unsafe bool BeamBeamOn(uint ptrBeam, int nSource)
 	{
 		CBeam* beam = FindBeam(ptrBeam);
 		if (beam == null)
@@ -231,7 +231,7 @@ internal partial class Module1
 		return started;
 	}
 
-	internal static unsafe bool apo(uint ptrBeam, int nSource)
+	internal static unsafe bool BeamBeamOff(uint ptrBeam, int nSource)
 	{
 		CBeam* beam = FindBeam(ptrBeam);
 		if (beam == null)
@@ -271,66 +271,66 @@ internal partial class Module1
 		LeaveCriticalSection(lockSection);
 	}
 
-	internal static unsafe bool bik(CProgram* prog, int nSource, int nUnit, int nBeam)
+	internal static unsafe bool BeamOn(CProgram* prog, int nSource, int nUnit, int nBeam)
 	{
 		ReleaseHoldsAfterSwap(prog);
-		CBeam* beam = bhh(prog, (uint)nUnit, (uint)nBeam, 0u);
-		return beam != null && apn(*(uint*)((nint)beam + 396), nSource);
+		CBeam* beam = GetBeam(prog, (uint)nUnit, (uint)nBeam, 0u);
+		return beam != null && BeamBeamOn(*(uint*)((nint)beam + 396), nSource);
 	}
 
-	internal static unsafe bool bil(CProgram* prog, int nSource, int nUnit, int nBeam)
+	internal static unsafe bool BeamOff(CProgram* prog, int nSource, int nUnit, int nBeam)
 	{
 		ReleaseHoldsAfterSwap(prog);
-		CBeam* beam = bhh(prog, (uint)nUnit, (uint)nBeam, 0u);
-		return beam != null && apo(*(uint*)((nint)beam + 396), nSource);
+		CBeam* beam = GetBeam(prog, (uint)nUnit, (uint)nBeam, 0u);
+		return beam != null && BeamBeamOff(*(uint*)((nint)beam + 396), nSource);
 	}
 
-	internal static unsafe bool bii(CProgram* prog, uint nUnit, uint nBeam)
+	internal static unsafe bool IsBeamBlocked(CProgram* prog, uint nUnit, uint nBeam)
 	{
-		CBeam* beam = bhh(prog, nUnit, nBeam, 0u);
+		CBeam* beam = GetBeam(prog, nUnit, nBeam, 0u);
 		return beam != null && *(uint*)((nint)beam + 24) != 0u;
 	}
 
-	internal static unsafe bool bih(CProgram* prog, uint nUnit, uint nBeam)
+	internal static unsafe bool IsBeamPlaying(CProgram* prog, uint nUnit, uint nBeam)
 	{
-		CBeam* beam = bhh(prog, nUnit, nBeam, 0u);
+		CBeam* beam = GetBeam(prog, nUnit, nBeam, 0u);
 		return beam != null && Performance.IsPlaying(*(int*)((nint)beam + 20));
 	}
 
-	internal static unsafe bool bij(CProgram* prog, uint nUnit, uint nBeam)
+	internal static unsafe bool BeamPlaying(CProgram* prog, uint nUnit, uint nBeam)
 	{
-		return bii(prog, nUnit, nBeam) || bih(prog, nUnit, nBeam);
+		return IsBeamBlocked(prog, nUnit, nBeam) || IsBeamPlaying(prog, nUnit, nBeam);
 	}
 
-	internal static unsafe void big(CProgram* prog, float fTempo)
+	internal static unsafe void SetMasterTempo(CProgram* prog, float fTempo)
 	{
 		*(float*)((nint)prog + 2564) = fTempo;
 		Performance.MasterTempo = fTempo;
 	}
 
-	internal static unsafe void bhy(CProgram* prog, float fTempoBPM)
+	internal static unsafe void PlayTempo(CProgram* prog, float fTempoBPM)
 	{
 		Performance.Tempo = fTempoBPM;
 	}
 
-	internal static unsafe float bia(CProgram* prog)
+	internal static unsafe float GetNominalTempoBPM(CProgram* prog)
 	{
 		float nominal = *(float*)((nint)prog + 2572);
 		return nominal != 0f ? nominal : *(float*)((nint)prog + 2568);
 	}
 
-	internal static unsafe void bid(CProgram* prog, float fTempoBPM)
+	internal static unsafe void SetTempoBPM(CProgram* prog, float fTempoBPM)
 	{
 		*(float*)((nint)prog + 2568) = fTempoBPM;
-		bhy(prog, fTempoBPM);
+		PlayTempo(prog, fTempoBPM);
 	}
 
-	internal static unsafe float bic(CProgram* prog)
+	internal static unsafe float GetTempoBPM(CProgram* prog)
 	{
 		return Performance.Tempo * Performance.MasterTempo;
 	}
 
-	internal static unsafe bool bip(CProgram* prog, int nPosition)
+	internal static unsafe bool ContinueSong(CProgram* prog, int nPosition)
 	{
 		int song = *(int*)((nint)prog + 160);
 		if (song == 0)
@@ -342,7 +342,7 @@ internal partial class Module1
 		return true;
 	}
 
-	internal static unsafe void bir(CProgram* prog, int stopBeams)
+	internal static unsafe void StopSong(CProgram* prog, int stopBeams)
 	{
 		Performance.Stop(*(int*)((nint)prog + 164));
 		for (int slot = 0; stopBeams != 0 && slot < 18; slot++)
@@ -355,32 +355,32 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe int biq(CProgram* prog, bool bStop)
+	internal static unsafe int PauseSong(CProgram* prog, bool bStop)
 	{
 		int state = *(int*)((nint)prog + 164);
 		int position = Performance.IsPlaying(state) ? Performance.Position(state) : 0;
-		bir(prog, bStop ? 1 : 0);
+		StopSong(prog, bStop ? 1 : 0);
 		return position;
 	}
 
-	internal static unsafe void bhu(CProgram* prog, bool blnActivateVideo)
+	internal static unsafe void ActivateProgram(CProgram* prog, bool blnActivateVideo)
 	{
 		if (*(byte*)((nint)prog + 2576) != 0)
 		{
-			bhy(prog, bia(prog));
+			PlayTempo(prog, GetNominalTempoBPM(prog));
 		}
 		if (blnActivateVideo)
 		{
-			bhr(prog);
+			ActivateVideo(prog);
 		}
 	}
 
-	internal static unsafe void bhv(CProgram* prog, bool blnDeactivateVideo)
+	internal static unsafe void DeactivateProgram(CProgram* prog, bool blnDeactivateVideo)
 	{
-		bir(prog, 1);
+		StopSong(prog, 1);
 		if (blnDeactivateVideo)
 		{
-			bhs(prog);
+			DeactivateVideo(prog);
 		}
 	}
 
@@ -396,7 +396,7 @@ internal partial class Module1
 		return *(byte*)((nint)prog + 12) != 0;
 	}
 
-	internal static unsafe void bhr(CProgram* prog)
+	internal static unsafe void ActivateVideo(CProgram* prog)
 	{
 		if (OpenVideo(prog))
 		{
@@ -404,7 +404,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void bjs(CProgram* prog)
+	internal static unsafe void PreRoll(CProgram* prog)
 	{
 		if (OpenVideo(prog))
 		{
@@ -412,7 +412,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void bhs(CProgram* prog)
+	internal static unsafe void DeactivateVideo(CProgram* prog)
 	{
 		if (*(byte*)((nint)prog + 12) != 0)
 		{
@@ -421,7 +421,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void bjt(CProgram* prog)
+	internal static unsafe void RefreshVideo(CProgram* prog)
 	{
 		if (*(byte*)((nint)prog + 12) != 0)
 		{
@@ -429,12 +429,12 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe bool bju(CProgram* prog)
+	internal static unsafe bool VideoPlaying(CProgram* prog)
 	{
 		return *(byte*)((nint)prog + 12) != 0 && VideoWindow.Running;
 	}
 
-	internal static unsafe void bjk(CProgram* prog)
+	internal static unsafe void DoRecord(CProgram* prog)
 	{
 		if (*(int*)((nint)prog + 3708) == 0)
 		{
@@ -446,7 +446,7 @@ internal partial class Module1
 	/// <summary>
 	/// Writes what was captured as a WAV file of 44100 Hz, 2 channels, 16 bits.
 	/// </summary>
-	internal static unsafe void bjj(CProgram* prog)
+	internal static unsafe void StopRecording(CProgram* prog)
 	{
 		if (*(int*)((nint)prog + 3708) != 1)
 		{
@@ -474,7 +474,7 @@ internal partial class Module1
 		*(int*)((nint)prog + 3708) = 0;
 	}
 
-	internal static unsafe void bjm(CProgram* prog)
+	internal static unsafe void StartPlayback(CProgram* prog)
 	{
 		if (*(int*)((nint)prog + 3708) == 0 && *(sbyte*)((nint)prog + 3760) != 0)
 		{
@@ -484,7 +484,7 @@ internal partial class Module1
 		}
 	}
 
-	internal static unsafe void bjn(CProgram* prog)
+	internal static unsafe void StopPlayback(CProgram* prog)
 	{
 		if (*(int*)((nint)prog + 3708) == 2)
 		{
