@@ -197,7 +197,7 @@ internal partial class Module1
 		WaveAnal wave = default;
 		InitializeWaveAnal(&wave);
 		IntPtr fileName = Marshal.StringToHGlobalAnsi(filePath);
-		OpenWaveFile(&wave, (sbyte*)(void*)fileName);
+		OpenWaveFile(&wave, (sbyte*)fileName);
 		Marshal.FreeHGlobal(fileName);
 		double seconds = GetWaveSampleRatio(&wave);
 		CloseWaveFile(&wave);

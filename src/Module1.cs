@@ -253,7 +253,7 @@ internal partial class Module1
 			// InitializeSegmentTool fails.
 			if (!constructed)
 			{
-				delete((void*)memory);
+				delete(memory);
 			}
 		}
 		if (copy == null)
@@ -302,7 +302,7 @@ internal partial class Module1
 
 	internal static unsafe void RegisterExitHandler()
 	{
-		_atexit_m((delegate*<void>)(&ExitHandler));
+		_atexit_m(&ExitHandler);
 	}
 
 	internal static unsafe CUsbCode* ResetUsbController(CUsbCode* controller)
@@ -422,11 +422,10 @@ namespace HB_BackEnd
 			CProgram* prog = m_prog;
 			if (prog != null)
 			{
-				CProgram* ptr = prog;
-				Module1.ReleaseProgram(ptr);
-				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)ptr + 3120));
+				Module1.ReleaseProgram(prog);
+				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)prog + 3120));
 				Module1.ProgramCount--;
-				Module1.delete((void*)ptr);
+				Module1.delete(prog);
 				m_prog = null;
 			}
 		}
@@ -436,11 +435,10 @@ namespace HB_BackEnd
 			CProgram* prog = m_prog;
 			if (prog != null)
 			{
-				CProgram* ptr = prog;
-				Module1.ReleaseProgram(ptr);
-				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)ptr + 3120));
+				Module1.ReleaseProgram(prog);
+				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)prog + 3120));
 				Module1.ProgramCount--;
-				Module1.delete((void*)ptr);
+				Module1.delete(prog);
 				m_prog = null;
 			}
 		}
@@ -450,7 +448,7 @@ namespace HB_BackEnd
 		{
 			IntPtr fullName = Marshal.StringToHGlobalAnsi(sFullName);
 			IntPtr relName = Marshal.StringToHGlobalAnsi(sRelName);
-			bool loaded = Module1.LoadProgram(m_prog, (sbyte*)(void*)fullName, (sbyte*)(void*)relName);
+			bool loaded = Module1.LoadProgram(m_prog, (sbyte*)fullName, (sbyte*)relName);
 			Marshal.FreeHGlobal(fullName);
 			Marshal.FreeHGlobal(relName);
 			return loaded;
@@ -898,29 +896,22 @@ namespace HB_BackEnd
 			CGlobal* glob = m_Glob;
 			if (glob != null)
 			{
-				CGlobal* ptr = glob;
-				uint num = 0u;
-				if (num < (uint)(*(int*)((nint)ptr + 1764)))
+				CUsbCode* device = (CUsbCode*)((nint)glob + 32);
+				for (uint index = 0u; index < *(uint*)((nint)glob + 1764); index++)
 				{
-					CGlobal* ptr2 = (CGlobal*)((nint)ptr + 32);
-					do
-					{
-						Module1.CloseUnit((CUsbCode*)ptr2);
-						num++;
-						ptr2 = (CGlobal*)((nint)ptr2 + 840);
-					}
-					while (num < (uint)(*(int*)((nint)ptr + 1764)));
+					Module1.CloseUnit(device);
+					device = (CUsbCode*)((nint)device + 840);
 				}
-				if (*(int*)ptr != 0)
+				if (*(int*)glob != 0)
 				{
-					*(int*)ptr = 0;
+					*(int*)glob = 0;
 				}
-				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)ptr + 8));
-				Module1.delete((void*)ptr);
+				Module1.DeleteCriticalSection((_RTL_CRITICAL_SECTION*)((nint)glob + 8));
+				Module1.delete(glob);
 				m_Glob = null;
-				Module1.DeleteArray((void*)m_nPatch);
-				Module1.DeleteArray((void*)m_nVolume);
-				Module1.DeleteArray((void*)m_nPan);
+				Module1.DeleteArray(m_nPatch);
+				Module1.DeleteArray(m_nVolume);
+				Module1.DeleteArray(m_nPan);
 			}
 		}
 
@@ -942,19 +933,13 @@ namespace HB_BackEnd
 			if ((bSwap ? 1 : 0) != *(byte*)((nint)glob + 1772))
 			{
 				*(bool*)((nint)glob + 1772) = bSwap;
-				uint index = 0u;
 				// The count at offset 1764 is read again on every pass. The unit records are 840
 				// bytes apart, starting at offset 32.
-				if (index < (uint)(*(int*)((nint)glob + 1764)))
+				CUsbCode* device = (CUsbCode*)((nint)glob + 32);
+				for (uint index = 0u; index < *(uint*)((nint)glob + 1764); index++)
 				{
-					CGlobal* device = (CGlobal*)((nint)glob + 32);
-					do
-					{
-						Module1.CloseUnit((CUsbCode*)device);
-						index++;
-						device = (CGlobal*)((nint)device + 840);
-					}
-					while (index < (uint)(*(int*)((nint)glob + 1764)));
+					Module1.CloseUnit(device);
+					device = (CUsbCode*)((nint)device + 840);
 				}
 				Module1.OpenUnits(glob);
 			}
@@ -994,8 +979,8 @@ namespace HB_BackEnd
 			}
 			else
 			{
-				CGlobal* keyStroker = (CGlobal*)((nint)glob + 1880);
-				Module1.ReleaseKeys((CKeyStroker*)keyStroker);
+				CKeyStroker* keyStroker = (CKeyStroker*)((nint)glob + 1880);
+				Module1.ReleaseKeys(keyStroker);
 				*(sbyte*)keyStroker = 0;
 			}
 		}
@@ -1054,7 +1039,7 @@ namespace HB_BackEnd
 		{
 			IntPtr buffer = Marshal.AllocHGlobal(64);
 			Marshal.Copy(map, 0, buffer, 16);
-			int* values = (int*)(void*)buffer;
+			int* values = (int*)buffer;
 			CGlobal* glob = m_Glob;
 			_RTL_CRITICAL_SECTION* lockSection = (_RTL_CRITICAL_SECTION*)((nint)glob + 8);
 			Module1.EnterCriticalSection(lockSection);
@@ -1100,7 +1085,7 @@ namespace HB_BackEnd
 		{
 			CGlobal* glob = m_Glob;
 			*(bool*)((nint)glob + 2076) = bActive;
-			// This mirrors SetActivated's rule in SetActiveProgram: the key stroker runs only
+			// This mirrors SetActiveProgram's rule: the key stroker runs only
 			// while a program is set and the system is inactive.
 			if (*(int*)((nint)glob + 4) != 0 && !bActive)
 			{
@@ -1108,8 +1093,8 @@ namespace HB_BackEnd
 			}
 			else
 			{
-				CGlobal* keyStroker = (CGlobal*)((nint)glob + 1880);
-				Module1.ReleaseKeys((CKeyStroker*)keyStroker);
+				CKeyStroker* keyStroker = (CKeyStroker*)((nint)glob + 1880);
+				Module1.ReleaseKeys(keyStroker);
 				*(sbyte*)keyStroker = 0;
 			}
 		}
